@@ -125,7 +125,7 @@ sealed class FlatInstall
                 // version.
                 using (var state = archive0.CreateEntry("Temp/installed.txt").Open())
                 using (var writer = new StreamWriter(state))
-                    writer.WriteLine(StateText(current.Version, current.Roots));
+                    writer.Write(StateText(current.Version, current.Roots));
             }
 
             EnsureGameClosed();
