@@ -75,13 +75,13 @@ static class Game
 }
 
 /// <summary>
-/// An update feed on 127.0.0.1 serving latest.txt and builds/VERSION.zip from a temporary folder,
-/// or answering every request with a redirect.
+/// An update feed on 127.0.0.1 serving latest.txt and builds/VERSION.zip, or answering every
+/// request with a redirect.
 /// </summary>
 sealed class Feed : IDisposable
 {
     readonly HttpListener listener = new HttpListener();
-    readonly string folder = Path.Combine(Path.GetTempPath(), "veldetro-feed-" + Guid.NewGuid().ToString("N"));
+    readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
     internal readonly string Url;
     internal bool Redirect;
     internal int Downloads;
@@ -92,23 +92,21 @@ sealed class Feed : IDisposable
         probe.Start();
         Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
         probe.Stop();
-        Directory.CreateDirectory(Path.Combine(folder, "builds"));
         listener.Prefixes.Add(Url);
         listener.Start();
         new Thread(Serve) { IsBackground = true }.Start();
     }
 
     /// <summary>
-    /// Offers the package as the given version, with the package's own size and SHA-256 unless a
-    /// manifest is given.
+    /// Offers the package as the given version, with its own size and SHA-256 unless a manifest is given.
     /// </summary>
     internal void Offer(long version, byte[] package, string manifest = null)
     {
-        string digest;
         using (var sha = SHA256.Create())
-            digest = BitConverter.ToString(sha.ComputeHash(package)).Replace("-", "").ToLowerInvariant();
-        File.WriteAllBytes(Path.Combine(folder, "builds", version + ".zip"), package);
-        File.WriteAllText(Path.Combine(folder, "latest.txt"), manifest ?? version + "\n" + package.Length + "\n" + digest + "\n");
+            manifest = manifest ?? version + "\n" + package.Length + "\n"
+                + BitConverter.ToString(sha.ComputeHash(package)).Replace("-", "").ToLowerInvariant() + "\n";
+        files["/builds/" + version + ".zip"] = package;
+        files["/latest.txt"] = Encoding.ASCII.GetBytes(manifest);
     }
 
     void Serve()
@@ -120,13 +118,13 @@ sealed class Feed : IDisposable
             catch (Exception) { return; }
             using (var response = context.Response)
             {
-                var path = Path.Combine(folder, context.Request.Url.AbsolutePath.TrimStart('/'));
+                byte[] data;
+                var path = context.Request.Url.AbsolutePath;
                 if (path.EndsWith(".zip")) Interlocked.Increment(ref Downloads);
                 if (Redirect) response.Redirect(Url + "elsewhere/");
-                else if (!File.Exists(path)) response.StatusCode = 404;
+                else if (!files.TryGetValue(path, out data)) response.StatusCode = 404;
                 else
                 {
-                    var data = File.ReadAllBytes(path);
                     response.ContentLength64 = data.Length;
                     response.OutputStream.Write(data, 0, data.Length);
                 }
@@ -134,5 +132,5 @@ sealed class Feed : IDisposable
         }
     }
 
-    public void Dispose() { listener.Close(); Directory.Delete(folder, true); }
+    public void Dispose() { listener.Close(); }
 }

@@ -1,12 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 public sealed class RunTests
 {
     [Fact]
-    public void TheLauncherUpdatesTheGameAndStartsIt()
+    public async Task TheLauncherUpdatesTheGameAndStartsIt()
     {
         var here = AppDomain.CurrentDomain.BaseDirectory;
         var game = File.ReadAllBytes(Path.Combine(here, "VeldeTro.exe"));
@@ -26,7 +27,7 @@ public sealed class RunTests
                 if (!launcher.WaitForExit(60000)) launcher.Kill();
 
                 Assert.Equal(0, launcher.ExitCode);
-                Assert.Contains("VeldeTro build 2 started", output.Result);
+                Assert.Contains("VeldeTro build 2 started", await output);
             }
         }
         Assert.StartsWith("2\n", Game.Read(root, "Temp/installed.txt"));
