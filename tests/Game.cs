@@ -34,12 +34,14 @@ static class Game
     internal static string Folder(byte[] game = null)
     {
         var root = Path.Combine(Path.GetTempPath(), "veldetro-" + Guid.NewGuid().ToString("N"));
-        foreach (var name in Files.Concat(new[] { "Temp/installed.txt" }))
+        foreach (var name in Files)
         {
             var path = Path.Combine(root, name);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllBytes(path, name.StartsWith("Temp") ? Encoding.ASCII.GetBytes(Record) : Content(name, 1, game));
+            File.WriteAllBytes(path, Content(name, 1, game));
         }
+        Directory.CreateDirectory(Path.Combine(root, "Temp"));
+        File.WriteAllText(Path.Combine(root, "Temp", "installed.txt"), Record);
         return root;
     }
 
