@@ -7,13 +7,13 @@ public sealed class UpdateTests : IDisposable
 {
     readonly string root = Game.Folder();
     readonly Feed feed = new Feed();
-    readonly List<string> reports = new List<string>();
+    readonly Reports reports = new Reports();
 
     public UpdateTests() { Environment.SetEnvironmentVariable("VELDETRO_FEED", feed.Url); }
 
     public void Dispose() { feed.Dispose(); Directory.Delete(root, true); }
 
-    void Check() { Play.CheckForUpdate(root, new Reports(reports)); }
+    void Check() { Play.CheckForUpdate(root, reports); }
 
     [Fact]
     public void ANewerBuildIsDownloadedAndInstalled()
@@ -64,10 +64,8 @@ public sealed class UpdateTests : IDisposable
         Assert.Equal("The update server did not return the requested file.", error.Message);
     }
 
-    sealed class Reports : IProgress<string>
+    sealed class Reports : List<string>, IProgress<string>
     {
-        readonly List<string> list;
-        internal Reports(List<string> list) { this.list = list; }
-        public void Report(string value) { list.Add(value); }
+        public void Report(string value) { Add(value); }
     }
 }
