@@ -117,13 +117,13 @@ sealed class FlatInstall
             EnsureGameClosed();
             progress.Report("Backing up the previous build...");
             using (var stream = File.Create(backup))
-            using (var archive0 = new ZipArchive(stream, ZipArchiveMode.Create))
+            using (var zip = new ZipArchive(stream, ZipArchiveMode.Create))
             {
                 foreach (var name in current.Roots)
-                    AddBackup(archive0, Path.Combine(root, name), name);
+                    AddBackup(zip, Path.Combine(root, name), name);
                 // The record goes into the backup too, so the zip restores both the files and the
                 // version.
-                using (var state = archive0.CreateEntry("Temp/installed.txt").Open())
+                using (var state = zip.CreateEntry("Temp/installed.txt").Open())
                 using (var writer = new StreamWriter(state))
                     writer.Write(StateText(current.Version, current.Roots));
             }
