@@ -12,7 +12,7 @@ using System.Linq;
 sealed class FlatInstall
 {
     readonly string root, temp, work, installed, previous, old, next, plan, backup;
-    readonly string game = UpdateSettings.Il2Cpp ? "VeldeTro.exe" : "VeldeTro.exe";
+    readonly string game = "VeldeTro.exe";
 
     internal FlatInstall(string root)
     {

@@ -17,7 +17,7 @@ public static class Play
 {
     const long MaxArchive = 2147483648;
     const long MaxExpanded = 8589934592;
-    static readonly string Game = UpdateSettings.Il2Cpp ? "VeldeTro.exe" : "VeldeTro.exe";
+    static readonly string Game = "VeldeTro.exe";
 
     internal static int Run()
     {
