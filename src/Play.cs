@@ -246,15 +246,15 @@ public static class Play
                 using (var source = entry.Open())
                 using (var output = new FileStream(target, FileMode.CreateNew, FileAccess.Write))
                 {
-                    var written = entry.Length;
+                    var remaining = entry.Length;
                     int count;
                     while ((count = source.Read(copy, 0, copy.Length)) != 0)
                     {
-                        written -= count;
-                        if (written < 0) throw new InvalidDataException("Invalid expanded file length.");
+                        remaining -= count;
+                        if (remaining < 0) throw new InvalidDataException("Invalid expanded file length.");
                         output.Write(copy, 0, count);
                     }
-                    if (written != 0) throw new InvalidDataException("Incomplete expanded file.");
+                    if (remaining != 0) throw new InvalidDataException("Incomplete expanded file.");
                 }
             }
         }
